@@ -77,7 +77,7 @@ public class ReporteService : IReporteService
                 {
                     // The logo is optional. When the file is missing, the header shows only the
                     // text column.
-                    var logoPath = Path.Combine(AppContext.BaseDirectory, "Assets", "logo.png");
+                    var logoPath = Path.Combine(AppContext.BaseDirectory, inst.LogoPath);
                     if (File.Exists(logoPath))
                     {
                         var logoBytes = File.ReadAllBytes(logoPath);
@@ -276,7 +276,7 @@ public class ReporteService : IReporteService
 
                 page.Header().Row(row =>
                 {
-                    var logoPath = Path.Combine(AppContext.BaseDirectory, "Assets", "logo.png");
+                    var logoPath = Path.Combine(AppContext.BaseDirectory, inst.LogoPath);
                     if (File.Exists(logoPath))
                     {
                         var logoBytes = File.ReadAllBytes(logoPath);
@@ -398,7 +398,7 @@ public class ReporteService : IReporteService
 
                 page.Header().Row(row =>
                 {
-                    var logoPath = Path.Combine(AppContext.BaseDirectory, "Assets", "logo.png");
+                    var logoPath = Path.Combine(AppContext.BaseDirectory, inst.LogoPath);
                     if (File.Exists(logoPath))
                     {
                         var logoBytes = File.ReadAllBytes(logoPath);
@@ -597,7 +597,7 @@ public class ReporteService : IReporteService
                 // ── Encabezado ────────────────────────────────
                 page.Header().Row(row =>
                 {
-                    var logoPath = Path.Combine(AppContext.BaseDirectory, "Assets", "logo.png");
+                    var logoPath = Path.Combine(AppContext.BaseDirectory, inst.LogoPath);
                     if (File.Exists(logoPath))
                     {
                         var bytes = File.ReadAllBytes(logoPath);

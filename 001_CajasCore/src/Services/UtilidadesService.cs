@@ -168,7 +168,7 @@ public class UtilidadesService : IUtilidadesService
 
         return resultado;
     }
-    public (bool Seguro, string Motivo) ValidarVaciado(string tableName)
+    public (bool ok, string mensaje) ValidarVaciado(string tableName)
     {
         using var conn = _context.CreateConnection();
 

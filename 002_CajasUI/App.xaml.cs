@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Cajas.UI;
+
+public partial class App : Application
+{
+}
