@@ -696,9 +696,9 @@ namespace Cajas.Core.Services
                 while (true)
                 {
                     string matricula = ws.Cell(r, 1).GetString().Trim().ToUpper();
-                    string nombres   = ws.Cell(r, 4).GetString().Trim().ToUpper();
-                    string ap1       = ws.Cell(r, 2).GetString().Trim().ToUpper();
-                    string ap2       = ws.Cell(r, 3).GetString().Trim().ToUpper();
+                    string nombres   = ws.Cell(r, 2).GetString().Trim().ToUpper();
+                    string ap1       = ws.Cell(r, 3).GetString().Trim().ToUpper();
+                    string ap2       = ws.Cell(r, 4).GetString().Trim().ToUpper();
                     string genero    = ws.Cell(r, 5).GetString().Trim().ToUpper();
                     string fechaNac  = ws.Cell(r, 6).GetString().Trim();
                     string curp      = ws.Cell(r, 7).GetString().Trim().ToUpper();
@@ -707,7 +707,7 @@ namespace Cajas.Core.Services
                     string? semNom   = ws.Cell(r, 10).GetString().Trim().ToUpper();
                     string? gruNom   = ws.Cell(r, 11).GetString().Trim().ToUpper();
 
-                    // The loop ends at the first row where both the key column and column 4 are
+                    // The loop ends at the first row where both the key column and Nombres are
                     // blank.
                     if (string.IsNullOrWhiteSpace(matricula) && string.IsNullOrWhiteSpace(nombres)) break;
                     if (matricula.StartsWith("←")) { r++; continue; }
@@ -892,7 +892,7 @@ namespace Cajas.Core.Services
 
         private static List<string> LeerColumnaNombre(Stream excel, out ResultadoImportacion resultado)
         {
-            resultado = new ResultadoImportacion();
+            resultado = new ResultadoImportacion { Exitoso = true };
             var nombres = new List<string>();
 
             try

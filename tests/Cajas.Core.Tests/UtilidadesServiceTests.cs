@@ -1,0 +1,111 @@
+using Cajas.Core.Options;
+using Cajas.Core.Services;
+using Dapper;
+using Microsoft.Data.Sqlite;
+
+namespace Cajas.Core.Tests;
+
+public class UtilidadesServiceTests : IDisposable
+{
+    private readonly BaseDatosPrueba _db = new();
+    private readonly UtilidadesService _svc;
+
+    public UtilidadesServiceTests() => _svc = new UtilidadesService(_db.Contexto,
+        Microsoft.Extensions.Options.Options.Create(new ConnectionStrings { DefaultConnection = $"Data Source={_db.RutaDb}" }));
+
+    public void Dispose() => _db.Dispose();
+
+    private List<T> Sql<T>(string sql)
+    {
+        using var c = _db.Contexto.CreateConnection();
+        return c.Query<T>(sql).ToList();
+    }
+
+    private void Exec(string sql)
+    {
+        using var c = _db.Contexto.CreateConnection();
+        c.Execute(sql);
+    }
+
+    [Fact]
+    public void ObtenerInfoTablas_CuentaFilasYBloqueaLasReferenciadas()
+    {
+        var info = _svc.ObtenerInfoTablas().ToDictionary(t => t.TableName);
+
+        Assert.Equal(12, info.Count);
+        var roles = info["Cat_Roles"];
+        Assert.Equal(3, roles.RecordCount);
+        Assert.False(roles.CanClear);
+        Assert.Equal("Bloqueado: la tabla 'Cat_Usuarios' tiene 3 registro(s) que hacen referencia a esta.", roles.BlockedReason);
+        Assert.True(info["Cat_Usuarios"].CanClear);
+        Assert.Equal(0, info["Bitacora"].RecordCount);
+    }
+
+    [Theory]
+    [InlineData("Bitacora", true, "")]
+    [InlineData("Cat_Roles", false, "Bloqueado: la tabla 'Cat_Usuarios' tiene 3 registro(s) que hacen referencia a esta.")]
+    [InlineData("Cat_Materias", false, "Tabla desconocida.")]
+    public void ValidarVaciado_SeguraBloqueadaODesconocida(string tabla, bool ok, string mensaje)
+    {
+        Assert.Equal((ok, mensaje), _svc.ValidarVaciado(tabla));
+    }
+
+    [Fact]
+    public void VaciarTablas_ReferenciadaPorOtraQueNoSeVacia_LanzaSinBorrar()
+    {
+        var ex = Assert.Throws<InvalidOperationException>(() => _svc.VaciarTablas(["Cat_Roles", "Bitacora"], 1));
+
+        Assert.Contains("No se puede vaciar 'Roles'", ex.Message);
+        Assert.Equal(3, Sql<int>("SELECT COUNT(*) FROM Cat_Roles").Single());
+    }
+
+    [Fact]
+    public void VaciarTablas_ConSusReferenciasEnLaMismaLlamada_VaciaTodas()
+    {
+        Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('X', 'X', 1)");
+        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('A1', 'ANA', 'LOPEZ')");
+        Exec("INSERT INTO Recibos (Folio, IdAlumno, IdUsuario_Cajero, Total, UsuarioCreacionId) VALUES ('F1', 1, 3, 1, 3)");
+        Exec("INSERT INTO Detalle_Recibos (IdRecibo, IdConcepto, CostoUnitario, Subtotal) VALUES (1, 1, 1, 1)");
+
+        _svc.VaciarTablas(["alumnos", "Recibos", "Detalle_Recibos"], 1);
+
+        Assert.Equal(0, Sql<int>("SELECT (SELECT COUNT(*) FROM Alumnos) + (SELECT COUNT(*) FROM Recibos) + (SELECT COUNT(*) FROM Detalle_Recibos)").Single());
+        Assert.Equal(1, Sql<int>("SELECT COUNT(*) FROM Cat_ConceptosPago").Single());
+    }
+
+    [Fact]
+    public void VaciarTablas_UsuariosRolesYConceptos_ResembraAdminYConceptos()
+    {
+        Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('PROPIO', 'Propio', 1)");
+
+        _svc.VaciarTablas(["Cat_Usuarios", "Cat_Roles", "Cat_ConceptosPago"], 1);
+
+        Assert.Equal(["admin"], Sql<string>("SELECT Username FROM Cat_Usuarios WHERE IdRol = 1 AND Activo = 1"));
+        Assert.Equal(1, Sql<int>("SELECT COUNT(*) FROM Cat_Usuarios").Single());
+        Assert.Equal(3, Sql<int>("SELECT COUNT(*) FROM Cat_Roles").Single());
+        Assert.Equal(["CER", "COL", "EXT", "INS", "MAT", "SEG"], Sql<string>("SELECT Clave FROM Cat_ConceptosPago ORDER BY Clave"));
+        Assert.NotNull(new AuthService(_db.Contexto, Microsoft.Extensions.Logging.Abstractions.NullLogger<AuthService>.Instance).Login("admin", "Admin123"));
+    }
+
+    [Fact]
+    public void CrearYRestaurarRespaldo_DevuelveLasFilasAnteriores()
+    {
+        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('ANTES', 'ANA', 'LOPEZ')");
+        var respaldo = Path.Combine(_db.Carpeta, "respaldo O'Brien.db");
+        _svc.CrearRespaldo(respaldo);
+        Exec("DELETE FROM Alumnos");
+        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('DESPUES', 'BETO', 'RUIZ')");
+
+        SqliteConnection.ClearAllPools();
+        Assert.True(_svc.RestaurarRespaldo(respaldo));
+        SqliteConnection.ClearAllPools();
+
+        Assert.Equal(["ANTES"], Sql<string>("SELECT Matricula FROM Alumnos"));
+    }
+
+    [Fact]
+    public void RestaurarRespaldo_ArchivoInexistente_Lanza()
+    {
+        Assert.Throws<FileNotFoundException>(() => _svc.RestaurarRespaldo(Path.Combine(_db.Carpeta, "no.db")));
+    }
+}
