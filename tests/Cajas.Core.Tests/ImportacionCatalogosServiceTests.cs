@@ -7,7 +7,6 @@ namespace Cajas.Core.Tests;
 
 public class ImportacionCatalogosServiceTests : IDisposable
 {
-
     private readonly BaseDatosPrueba _db = new();
     private readonly ImportacionCatalogosService _svc;
 
