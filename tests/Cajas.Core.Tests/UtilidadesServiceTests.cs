@@ -74,6 +74,18 @@ public class UtilidadesServiceTests : IDisposable
     }
 
     [Fact]
+    public void VaciarTablas_SemestresQueUsanLasMaterias_VaciaConLasLlavesApagadasYLasVuelveAEncender()
+    {
+        Exec("INSERT INTO Cat_Semestre (Nombre) VALUES ('1')");
+        Exec("INSERT INTO Cat_Materias (Clave, Nombre, IdSemestre) VALUES ('M1', 'MATE', 1)");
+
+        _svc.VaciarTablas(["Cat_Semestre"], 1);
+
+        Assert.Equal(0, Sql<int>("SELECT COUNT(*) FROM Cat_Semestre").Single());
+        Assert.Equal(1, Sql<int>("PRAGMA foreign_keys").Single());
+    }
+
+    [Fact]
     public void VaciarTablas_UsuariosRolesYConceptos_ResembraAdminYConceptos()
     {
         Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('PROPIO', 'Propio', 1)");

@@ -278,14 +278,14 @@ public class UtilidadesService : IUtilidadesService
             }
         }
 
-        // All deletes commit together or not at all.
+        // All deletes commit together or not at all. Foreign keys are switched off while deleting;
+        // SQLite ignores that pragma inside a transaction, so it is set around it. ordenSeguro
+        // still removes children before parents so no rows are left pointing at deleted parents.
+        conn.Execute("PRAGMA foreign_keys = OFF;");
         using var tx = conn.BeginTransaction();
 
         try
         {
-            // Foreign keys are switched off while deleting. ordenSeguro still removes children
-            // before parents so no rows are left pointing at deleted parents.
-            conn.Execute("PRAGMA foreign_keys = OFF;", transaction: tx);
 
             // Iterating ordenSeguro rather than toDelete fixes the delete order regardless of the
             // order the caller gave.
@@ -304,8 +304,6 @@ public class UtilidadesService : IUtilidadesService
                     transaction: tx);
             }
 
-            conn.Execute("PRAGMA foreign_keys = ON;", transaction: tx);
-
             tx.Commit();
         }
         catch
@@ -313,6 +311,10 @@ public class UtilidadesService : IUtilidadesService
             // On failure the transaction rolls back and the original exception is rethrown.
             tx.Rollback();
             throw;
+        }
+        finally
+        {
+            conn.Execute("PRAGMA foreign_keys = ON;");
         }
 
         // Garantizar que el administrador exista tras un vaciado que incluya
