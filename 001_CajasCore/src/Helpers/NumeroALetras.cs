@@ -9,6 +9,7 @@ public static class NumeroALetras
 {
     private static readonly string[] Unidades = {"", "UN", "DOS", "TRES", "CUATRO", "CINCO", "SEIS", "SIETE", "OCHO", "NUEVE"};
     private static readonly string[] Dieces = {"", "DIEZ", "VEINTE", "TREINTA", "CUARENTA", "CINCUENTA", "SESENTA", "SETENTA", "OCHENTA", "NOVENTA"};
+    private static readonly string[] Veinti = {"", "VEINTIÚN", "VEINTIDÓS", "VEINTITRÉS", "VEINTICUATRO", "VEINTICINCO", "VEINTISÉIS", "VEINTISIETE", "VEINTIOCHO", "VEINTINUEVE"};
     private static readonly string[] Once = {"", "ONCE", "DOCE", "TRECE", "CATORCE", "QUINCE", "DIECISÉIS", "DIECISIETE", "DIECIOCHO", "DIECINUEVE"};
     private static readonly string[] Decenas = {"", "DIEZ", "VEINTE", "TREINTA", "CUARENTA", "CINCUENTA", "SESENTA", "SETENTA", "OCHENTA", "NOVENTA"};
     private static readonly string[] Centenas = {"", "CIENTO", "DOSCIENTOS", "TRESCIENTOS", "CUATROCIENTOS", "QUINIENTOS", "SEISCIENTOS", "SETECIENTOS", "OCHOCIENTOS", "NOVECIENTOS"};
@@ -22,11 +23,10 @@ public static class NumeroALetras
         int centavos = (int)Math.Round((monto - entero) * 100);
 
         string letrasEntero = ConvertirNumero(entero);
-        // A whole amount of exactly one reads "UN PESOS"; ConvertirNumero never returns "UNO", so
-        // this branch never fires.
-        string textoPesos = letrasEntero == "UNO" ? "UN" : letrasEntero;
+        // One reads "UN PESO"; whole millions take "DE", as in "DOS MILLONES DE PESOS".
+        string moneda = entero == 1 ? "PESO" : entero >= 1000000 && entero % 1000000 == 0 ? "DE PESOS" : "PESOS";
 
-        return $"{textoPesos} PESOS {centavos:D2}/100 M.N.";
+        return $"{letrasEntero} {moneda} {centavos:D2}/100 M.N.";
     }
 
     private static string ConvertirNumero(int num)
@@ -55,7 +55,7 @@ public static class NumeroALetras
         if (num >= 1000)
         {
             int mil = num / 1000;
-            // 1,500 reads "MIL QUINIENTOS"; 21,000 recurses to "VEINTIUN MIL".
+            // 1,500 reads "MIL QUINIENTOS"; 21,000 recurses to "VEINTIÚN MIL".
             if (mil == 1) resultado += "MIL";
             else resultado += ConvertirNumero(mil) + " MIL";
             num %= 1000;
@@ -93,7 +93,7 @@ public static class NumeroALetras
                 // Twenty-one through twenty-nine are written as one word, so 25 reads
                 // "VEINTICINCO".
                 if (num == 20) resultado += "VEINTE";
-                else resultado += "VEINTI" + Unidades[num - 20];
+                else resultado += Veinti[num - 20];
             }
             else
             {

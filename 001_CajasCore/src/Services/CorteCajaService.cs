@@ -143,7 +143,7 @@ namespace Cajas.Core.Services
             var diferencia = montoDeclarado - (total + fondo);
 
             // Append close observation instead of overwriting
-            var cajObs = string.IsNullOrWhiteSpace(observaciones) ? null
+            var cajObs = string.IsNullOrWhiteSpace(observaciones) ? corte.Observaciones
                 : string.IsNullOrWhiteSpace(corte.Observaciones) ? observaciones
                 : corte.Observaciones + " | Cierre: " + observaciones;
 
