@@ -75,11 +75,27 @@ namespace QuestPDF.Infrastructure
                 for (var p = 0; p < paragraphs.Length; p++)
                 {
                     if (p > 0) EndLine();
-                    foreach (Match word in Regex.Matches(paragraphs[p], @"\s*\S+\s*"))
+                    foreach (Match match in Regex.Matches(paragraphs[p], @"\s*\S+\s*"))
                     {
-                        if (runs.Count > 0 && lineWidth + Measure(ctx, word.Value.TrimEnd(), font) > width) EndLine();
-                        runs.Add(new Run(word.Value, font, brush));
-                        lineWidth += Measure(ctx, word.Value, font);
+                        var word = match.Value;
+                        // A word wider than a whole line is cut where it stops fitting.
+                        while (word.Length > 1 && Measure(ctx, word.TrimEnd(), font) > width)
+                        {
+                            var n = word.Length - 1;
+                            while (n > 1 && Measure(ctx, word[..n], font) > width) n--;
+                            if (runs.Count > 0) EndLine();
+                            Add(word[..n]);
+                            EndLine();
+                            word = word[n..];
+                        }
+                        if (runs.Count > 0 && lineWidth + Measure(ctx, word.TrimEnd(), font) > width) EndLine();
+                        Add(word);
+                    }
+
+                    void Add(string text)
+                    {
+                        runs.Add(new Run(text, font, brush));
+                        lineWidth += Measure(ctx, text, font);
                         lineHeight = Math.Max(lineHeight, (float)font.GetHeight());
                     }
                 }
