@@ -1,6 +1,7 @@
 using System.Data;
 using Cajas.Core.Helpers;
 using Cajas.Core.Models;
+using Cajas.Core.Options;
 using Cajas.Core.Services;
 using ClosedXML.Excel;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -101,6 +102,17 @@ public class ReporteServiceTests : IDisposable
         var texto = Texto(_svc.GenerarListaPreciosPdf());
 
         Contiene(texto, "LISTA DE PRECIOS", $"COL Colegiatura {1250.50m:C2} No", $"SEG Seguro Escolar {150m:C2} Sí");
+    }
+
+    [Fact]
+    public void Encabezado_ImprimeElLogoQueGuardaParametros()
+    {
+        var logo = Path.Combine(_db.Carpeta, "logo.png");
+        File.WriteAllBytes(logo, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+        var svc = new ReporteService(_db.Contexto, Microsoft.Extensions.Options.Options.Create(new InstitutionInfo { Name = "X", LogoPath = logo }));
+
+        using var doc = PdfDocument.Open(svc.GenerarListaPreciosPdf());
+        Assert.NotEmpty(doc.GetPage(1).GetImages());
     }
 
     [Fact]
