@@ -49,15 +49,23 @@ namespace QuestPDF.Infrastructure
             return Rows(HeaderCells).Concat(Rows(Cells)).Sum(r => RowHeight(ctx, widths, r));
         }
 
-        public override void Draw(LayoutContext ctx, float x, float y, float width, float height)
+        // Draws the rows one under another and returns the height they took.
+        private static float DrawRows(LayoutContext ctx, float[] widths, IEnumerable<List<(TableCell Cell, int Column)>> rows, float x, float y)
         {
-            var widths = Widths.Share(Columns, width);
-            foreach (var row in Rows(HeaderCells).Concat(Rows(Cells)))
+            var top = y;
+            foreach (var row in rows)
             {
                 var h = RowHeight(ctx, widths, row);
                 DrawRow(ctx, widths, row, x, y, h);
                 y += h;
             }
+            return y - top;
+        }
+
+        public override void Draw(LayoutContext ctx, float x, float y, float width, float height)
+        {
+            var widths = Widths.Share(Columns, width);
+            DrawRows(ctx, widths, Rows(HeaderCells).Concat(Rows(Cells)), x, y);
         }
 
         public override void Flow(LayoutContext ctx, float x, float width)
@@ -67,17 +75,7 @@ namespace QuestPDF.Infrastructure
             var headerHeight = header.Sum(r => RowHeight(ctx, widths, r));
             var rows = Rows(Cells);
 
-            void DrawHeader()
-            {
-                var y = ctx.Y;
-                foreach (var row in header)
-                {
-                    var h = RowHeight(ctx, widths, row);
-                    DrawRow(ctx, widths, row, x, y, h);
-                    y += h;
-                }
-                ctx.Y += headerHeight;
-            }
+            void DrawHeader() => ctx.Y += DrawRows(ctx, widths, header, x, ctx.Y);
 
             // The header goes down only together with the first row, so it is never left alone at a page bottom.
             var firstHeight = headerHeight + (rows.Count > 0 ? RowHeight(ctx, widths, rows[0]) : 0);
