@@ -74,14 +74,27 @@ public class UtilidadesServiceTests : IDisposable
     }
 
     [Fact]
-    public void VaciarTablas_SemestresQueUsanLasMaterias_VaciaConLasLlavesApagadasYLasVuelveAEncender()
+    public void VaciarTablas_SemestresQueUsanLasMaterias_SeBloquea()
     {
         Exec("INSERT INTO Cat_Semestre (Nombre) VALUES ('1')");
         Exec("INSERT INTO Cat_Materias (Clave, Nombre, IdSemestre) VALUES ('M1', 'MATE', 1)");
 
-        _svc.VaciarTablas(["Cat_Semestre"], 1);
+        Assert.Equal((false, "Bloqueado: la tabla 'Cat_Materias' tiene 1 registro(s) que hacen referencia a esta."),
+            _svc.ValidarVaciado("Cat_Semestre"));
+        Assert.Throws<InvalidOperationException>(() => _svc.VaciarTablas(["Cat_Semestre"], 1));
+        Assert.Equal(1, Sql<int>("SELECT COUNT(*) FROM Cat_Semestre").Single());
+    }
 
-        Assert.Equal(0, Sql<int>("SELECT COUNT(*) FROM Cat_Semestre").Single());
+    [Fact]
+    public void VaciarTablas_ConceptosConMaterias_BorraSusVinculosConLasLlavesApagadasYLasVuelveAEncender()
+    {
+        Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('X', 'X', 1)");
+        Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('M1', 'MATE')");
+        Exec("INSERT INTO ConceptoPago_Materias (IdConcepto, IdMateria) VALUES (1, 1)");
+
+        _svc.VaciarTablas(["Cat_ConceptosPago"], 1);
+
+        Assert.Equal(0, Sql<int>("SELECT COUNT(*) FROM ConceptoPago_Materias").Single());
         Assert.Equal(1, Sql<int>("PRAGMA foreign_keys").Single());
     }
 
@@ -108,11 +121,12 @@ public class UtilidadesServiceTests : IDisposable
         Exec("DELETE FROM Alumnos");
         Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('DESPUES', 'BETO', 'RUIZ')");
 
-        SqliteConnection.ClearAllPools();
         Assert.True(_svc.RestaurarRespaldo(respaldo));
-        SqliteConnection.ClearAllPools();
+        new BitacoraService(_db.Contexto).Registrar("RESPALDO_RESTAURADO", "BD restaurada", 1);
 
-        Assert.Equal(["ANTES"], Sql<string>("SELECT Matricula FROM Alumnos"));
+        using var nueva = new SqliteConnection($"Data Source={_db.RutaDb};Pooling=False");
+        Assert.Equal(["ANTES"], nueva.Query<string>("SELECT Matricula FROM Alumnos"));
+        Assert.Equal(["RESPALDO_RESTAURADO"], nueva.Query<string>("SELECT TipoEvento FROM Bitacora"));
     }
 
     [Fact]

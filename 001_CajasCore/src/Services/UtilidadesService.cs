@@ -73,7 +73,7 @@ public class UtilidadesService : IUtilidadesService
          "Semestres",
          "Catálogo",
          "Semestres o periodos escolares",
-         ["Alumnos"],
+         ["Alumnos", "Cat_Materias"],
          []),
 
         ("Cat_Grupo",
@@ -280,7 +280,8 @@ public class UtilidadesService : IUtilidadesService
 
         // All deletes commit together or not at all. Foreign keys are switched off while deleting;
         // SQLite ignores that pragma inside a transaction, so it is set around it. ordenSeguro
-        // still removes children before parents so no rows are left pointing at deleted parents.
+        // still removes children before parents, and the schema's ON DELETE CASCADE, which does not
+        // run while the keys are off, is done by hand.
         conn.Execute("PRAGMA foreign_keys = OFF;");
         using var tx = conn.BeginTransaction();
 
@@ -293,6 +294,9 @@ public class UtilidadesService : IUtilidadesService
             {
                 if (!toDelete.Contains(tabla))
                     continue;
+
+                if (tabla == "Cat_ConceptosPago")
+                    conn.Execute("DELETE FROM ConceptoPago_Materias", transaction: tx);
 
                 // Clearing sqlite_sequence restarts AUTOINCREMENT ids at 1 for the emptied table.
                 conn.Execute($"DELETE FROM {tabla}", transaction: tx);
@@ -455,7 +459,9 @@ public class UtilidadesService : IUtilidadesService
             conn.Execute("PRAGMA wal_checkpoint(TRUNCATE)");
         }
 
-        // The copy needs the database file not to be held open elsewhere, or File.Copy can fail.
+        // The copy needs the database file not to be held open elsewhere, or File.Copy can fail,
+        // so the pooled connections are closed first.
+        SqliteConnection.ClearAllPools();
         File.Copy(rutaOrigen, rutaActual, overwrite: true);
 
         // Stale -wal and -shm files from the old database are deleted so SQLite does not pair them
