@@ -1,7 +1,8 @@
 /*
  * Start of the program: reads appsettings.json beside the executable, sets up the Serilog file
  * log, registers the Core services and the view models, creates or updates the database and shows
- * the main window. The log is flushed on exit.
+ * the main window. Errors that reach the dispatcher are logged and shown. The log is flushed on
+ * exit.
  */
 using System.IO;
 using System.Windows;
@@ -28,6 +29,15 @@ public partial class App : Application
         Log.Logger = new LoggerConfiguration()
             .WriteTo.File(Path.Combine(AppContext.BaseDirectory, "logs", "cajas-.log"), rollingInterval: RollingInterval.Day)
             .CreateLogger();
+
+        // An error that leaves a command (a refused insert, a file that cannot be opened) is logged
+        // and shown, and the user stays on the screen.
+        DispatcherUnhandledException += (_, args) =>
+        {
+            Log.Error(args.Exception, "Error no controlado");
+            MessageBox.Show($"Error: {args.Exception.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            args.Handled = true;
+        };
 
         try
         {
