@@ -52,10 +52,9 @@ public partial class App : Application
             services.Configure<InstitutionInfo>(config.GetSection("InstitutionInfo"));
             // Institution data is read afresh for each screen, so what Parámetros saves reaches
             // the next reports and the next Parámetros screen.
-            services.AddTransient<IOptions<InstitutionInfo>>(sp =>
-                new OptionsManager<InstitutionInfo>(sp.GetRequiredService<IOptionsFactory<InstitutionInfo>>()));
             services.AddTransient<IOptionsSnapshot<InstitutionInfo>>(sp =>
                 new OptionsManager<InstitutionInfo>(sp.GetRequiredService<IOptionsFactory<InstitutionInfo>>()));
+            services.AddTransient<IOptions<InstitutionInfo>>(sp => sp.GetRequiredService<IOptionsSnapshot<InstitutionInfo>>());
 
             services.AddSingleton<AppDbContext>();
             services.AddSingleton<DatabaseInitializer>();

@@ -84,10 +84,15 @@ public partial class CorteCajaViewModel : ObservableObject
     private void CargarCorteActual()
     {
         _corteActual = _corteService.ObtenerCorteActual(_userId);
-        EstadoCorte = _corteActual == null
-            ? "No tiene un corte de caja abierto."
-            : $"Corte #{_corteActual.IdCorte} abierto desde {_corteActual.FechaInicio}, fondo {_corteActual.FondoApertura ?? 0:C2}";
+        EstadoCorte = DescribirCorte(_corteActual);
     }
+
+    /// <summary>
+    /// The open session's line, also shown on the Dashboard.
+    /// </summary>
+    public static string DescribirCorte(CorteCaja? corte) => corte == null
+        ? "No tiene un corte de caja abierto."
+        : $"Corte #{corte.IdCorte} abierto desde {corte.FechaInicio}, fondo {corte.FondoApertura ?? 0:C2}";
 
     [RelayCommand]
     private void AbrirCorte()

@@ -50,10 +50,7 @@ public partial class DashboardViewModel : ObservableObject
             RecibosHoy = pagados.Count;
             TotalHoy = pagados.Sum(r => r.Total);
 
-            var corte = _corteService.ObtenerCorteActual(usuario.IdUsuario);
-            EstadoCorte = corte == null
-                ? "No tiene un corte de caja abierto."
-                : $"Corte #{corte.IdCorte} abierto desde {corte.FechaInicio}, fondo {corte.FondoApertura ?? 0:C2}";
+            EstadoCorte = CorteCajaViewModel.DescribirCorte(_corteService.ObtenerCorteActual(usuario.IdUsuario));
         }
         catch (Exception ex)
         {
