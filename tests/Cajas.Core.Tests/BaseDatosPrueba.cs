@@ -1,5 +1,6 @@
 using Cajas.Core.Data;
 using Cajas.Core.Options;
+using Dapper;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Options;
 
@@ -22,6 +23,18 @@ public sealed class BaseDatosPrueba : IDisposable
         Contexto = new AppDbContext(Microsoft.Extensions.Options.Options.Create(
             new ConnectionStrings { DefaultConnection = $"Data Source={RutaDb}" }));
         new DatabaseInitializer(Contexto).Initialize();
+    }
+
+    public List<T> Sql<T>(string sql, object? p = null)
+    {
+        using var c = Contexto.CreateConnection();
+        return c.Query<T>(sql, p).ToList();
+    }
+
+    public void Exec(string sql, object? p = null)
+    {
+        using var c = Contexto.CreateConnection();
+        c.Execute(sql, p);
     }
 
     public void Dispose()

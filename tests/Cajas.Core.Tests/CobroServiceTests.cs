@@ -1,6 +1,5 @@
 using Cajas.Core.Models;
 using Cajas.Core.Services;
-using Dapper;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Cajas.Core.Tests;
@@ -57,8 +56,7 @@ public class CobroServiceTests
         using var db = new BaseDatosPrueba();
         var (cobro, idAlumno, idConcepto) = Preparar(db);
         var hoy = DateTime.Now.ToString("yyyyMMdd");
-        using (var con = db.Contexto.CreateConnection())
-            con.Execute(@"INSERT INTO Recibos (Folio, IdAlumno, IdUsuario_Cajero, Total, UsuarioCreacionId)
+        db.Exec(@"INSERT INTO Recibos (Folio, IdAlumno, IdUsuario_Cajero, Total, UsuarioCreacionId)
                 VALUES ('REC-20000101-041', @A, 3, 1, 3), (@F, @A, 3, 1, 3)", new { A = idAlumno, F = $"REC-{hoy}-009" });
 
         Assert.Equal($"REC-{hoy}-010", Cobrar(cobro, idAlumno, 3, (idConcepto, 1, 1m, null)).Folio);
@@ -73,8 +71,7 @@ public class CobroServiceTests
         var deSupervisor = Cobrar(cobro, idAlumno, 2, (idConcepto, 1, 200m, null));
         var deAyer = Cobrar(cobro, idAlumno, 3, (idConcepto, 1, 300m, null));
         var ayer = DateTime.Today.AddDays(-1);
-        using (var con = db.Contexto.CreateConnection())
-            con.Execute("UPDATE Recibos SET FechaHora = @F WHERE IdRecibo = @Id",
+        db.Exec("UPDATE Recibos SET FechaHora = @F WHERE IdRecibo = @Id",
                 new { F = ayer.ToString("yyyy-MM-dd 23:59:59"), Id = deAyer.IdRecibo });
 
         Assert.Equal(new[] { deCaja.IdRecibo, deSupervisor.IdRecibo }.Order(),

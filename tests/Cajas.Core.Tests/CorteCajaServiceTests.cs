@@ -1,6 +1,5 @@
 using Cajas.Core.Models;
 using Cajas.Core.Services;
-using Dapper;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Cajas.Core.Tests;
@@ -46,8 +45,7 @@ public class CorteCajaServiceTests
         var s = Servicio(db);
         var cobrar = Cobrador(db);
         var anterior = cobrar(3, 4000m);
-        using (var con = db.Contexto.CreateConnection())
-            con.Execute("UPDATE Recibos SET FechaHora = '2000-01-01 10:00:00' WHERE IdRecibo = @Id", new { Id = anterior.IdRecibo });
+        db.Exec("UPDATE Recibos SET FechaHora = '2000-01-01 10:00:00' WHERE IdRecibo = @Id", new { Id = anterior.IdRecibo });
         var corte = s.AbrirCorte(3, 200m, "Apertura");
         cobrar(3, 1000m);
         cobrar(3, 500m);
@@ -101,8 +99,7 @@ public class CorteCajaServiceTests
         var s = Servicio(db);
         var viejo = s.AbrirCorte(3);
         s.CerrarCorte(viejo.IdCorte, 0m);
-        using (var con = db.Contexto.CreateConnection())
-            con.Execute("UPDATE CortesCaja SET FechaInicio = '2024-03-10 08:00:00' WHERE IdCorte = @Id", new { Id = viejo.IdCorte });
+        db.Exec("UPDATE CortesCaja SET FechaInicio = '2024-03-10 08:00:00' WHERE IdCorte = @Id", new { Id = viejo.IdCorte });
         var hoyCaja = s.AbrirCorte(3);
         var hoySup = s.AbrirCorte(2);
 

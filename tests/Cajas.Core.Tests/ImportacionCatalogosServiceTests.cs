@@ -1,7 +1,6 @@
 using Cajas.Core.Models;
 using Cajas.Core.Services;
 using ClosedXML.Excel;
-using Dapper;
 
 namespace Cajas.Core.Tests;
 
@@ -27,18 +26,6 @@ public class ImportacionCatalogosServiceTests : IDisposable
         wb.SaveAs(ms);
         ms.Position = 0;
         return ms;
-    }
-
-    private List<T> Sql<T>(string sql, object? p = null)
-    {
-        using var c = _db.Contexto.CreateConnection();
-        return c.Query<T>(sql, p).ToList();
-    }
-
-    private void Exec(string sql, object? p = null)
-    {
-        using var c = _db.Contexto.CreateConnection();
-        c.Execute(sql, p);
     }
 
     private ResultadoImportacion ImportarSimple(string catalogo, Stream s, bool purgar) => catalogo switch
@@ -82,14 +69,14 @@ public class ImportacionCatalogosServiceTests : IDisposable
     [InlineData("Grupos", "Cat_Grupo")]
     public void ImportarSimple_CargaNuevosYActualizaExistentesSinDuplicar(string catalogo, string tabla)
     {
-        Exec($"INSERT INTO {tabla} (Nombre) VALUES ('EXISTENTE')");
-        var antes = Sql<string>($"SELECT Nombre FROM {tabla}").Count;
+        _db.Exec($"INSERT INTO {tabla} (Nombre) VALUES ('EXISTENTE')");
+        var antes = _db.Sql<string>($"SELECT Nombre FROM {tabla}").Count;
 
         var r = ImportarSimple(catalogo, Layout(catalogo, ["Nuevo Uno"], ["nuevo uno"], ["existente"]), false);
 
         Assert.True(r.Exitoso, string.Join("; ", r.Errores));
         Assert.Equal((1, 2), (r.FilasImportadas, r.FilasOmitidas));
-        var nombres = Sql<string>($"SELECT Nombre FROM {tabla}");
+        var nombres = _db.Sql<string>($"SELECT Nombre FROM {tabla}");
         Assert.Equal(antes + 1, nombres.Count);
         Assert.Contains("NUEVO UNO", nombres);
     }
@@ -101,12 +88,12 @@ public class ImportacionCatalogosServiceTests : IDisposable
     [InlineData("Grupos", "Cat_Grupo")]
     public void ImportarSimple_PurgarVaciaPrimero(string catalogo, string tabla)
     {
-        Exec($"INSERT INTO {tabla} (Nombre) VALUES ('VIEJO')");
+        _db.Exec($"INSERT INTO {tabla} (Nombre) VALUES ('VIEJO')");
 
         var r = ImportarSimple(catalogo, Layout(catalogo, ["Nuevo"]), true);
 
         Assert.True(r.Exitoso, string.Join("; ", r.Errores));
-        Assert.Equal(["NUEVO"], Sql<string>($"SELECT Nombre FROM {tabla}"));
+        Assert.Equal(["NUEVO"], _db.Sql<string>($"SELECT Nombre FROM {tabla}"));
     }
 
     [Theory]
@@ -116,15 +103,15 @@ public class ImportacionCatalogosServiceTests : IDisposable
     [InlineData("Grupos", "Cat_Grupo", "IdGrupo")]
     public void ImportarSimple_PurgarConAlumnosAsignados_NoBorraNada(string catalogo, string tabla, string columna)
     {
-        Exec($"INSERT INTO {tabla} (Nombre) VALUES ('VIEJO')");
-        Exec($"INSERT INTO Alumnos (Matricula, Nombres, Apellido1, {columna}) VALUES ('A1', 'ANA', 'LOPEZ', (SELECT MAX(rowid) FROM {tabla}))");
-        var antes = Sql<string>($"SELECT Nombre FROM {tabla}");
+        _db.Exec($"INSERT INTO {tabla} (Nombre) VALUES ('VIEJO')");
+        _db.Exec($"INSERT INTO Alumnos (Matricula, Nombres, Apellido1, {columna}) VALUES ('A1', 'ANA', 'LOPEZ', (SELECT MAX(rowid) FROM {tabla}))");
+        var antes = _db.Sql<string>($"SELECT Nombre FROM {tabla}");
 
         var r = ImportarSimple(catalogo, Layout(catalogo, ["Nuevo"]), true);
 
         Assert.False(r.Exitoso);
         Assert.StartsWith("No se puede purgar", Assert.Single(r.Errores));
-        Assert.Equal(antes, Sql<string>($"SELECT Nombre FROM {tabla}"));
+        Assert.Equal(antes, _db.Sql<string>($"SELECT Nombre FROM {tabla}"));
     }
 
     [Theory]
@@ -134,21 +121,21 @@ public class ImportacionCatalogosServiceTests : IDisposable
     [InlineData("Grupos", "Cat_Grupo")]
     public void ImportarSimple_NombreDeMasDe200_ReportaErrorYNoCarga(string catalogo, string tabla)
     {
-        var antes = Sql<string>($"SELECT Nombre FROM {tabla}");
+        var antes = _db.Sql<string>($"SELECT Nombre FROM {tabla}");
 
         var r = ImportarSimple(catalogo, Layout(catalogo, ["Bueno"], [new string('x', 201)]), false);
 
         Assert.False(r.Exitoso);
         Assert.Contains("Fila 4", Assert.Single(r.Errores));
         Assert.Contains("excede 200 caracteres", r.Errores[0]);
-        Assert.Equal(antes, Sql<string>($"SELECT Nombre FROM {tabla}"));
+        Assert.Equal(antes, _db.Sql<string>($"SELECT Nombre FROM {tabla}"));
     }
 
     [Fact]
     public void ImportarMaterias_CargaActualizaPorClaveYResuelveSemestre()
     {
-        Exec("INSERT INTO Cat_Semestre (Nombre) VALUES ('1° Semestre')");
-        Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('MAT-01', 'VIEJO')");
+        _db.Exec("INSERT INTO Cat_Semestre (Nombre) VALUES ('1° Semestre')");
+        _db.Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('MAT-01', 'VIEJO')");
 
         var r = _svc.ImportarMaterias(Layout("Materias",
             ["mat-01", "Matemáticas", "1° semestre"],
@@ -159,7 +146,7 @@ public class ImportacionCatalogosServiceTests : IDisposable
         Assert.True(r.Exitoso, string.Join("; ", r.Errores));
         Assert.Equal((2, 2), (r.FilasImportadas, r.FilasOmitidas));
         Assert.Contains(r.Advertencias, a => a.Contains("'9° Semestre' no encontrado"));
-        var m = Sql<Materia>("SELECT * FROM Cat_Materias ORDER BY Clave");
+        var m = _db.Sql<Materia>("SELECT * FROM Cat_Materias ORDER BY Clave");
         Assert.Equal(["FIS-01", "MAT-01", "QUI-01"], m.Select(x => x.Clave));
         Assert.Equal(["FÍSICA", "MATEMÁTICAS", "QUÍMICA"], m.Select(x => x.Nombre));
         Assert.Equal(new int?[] { null, 1, null }, m.Select(x => x.IdSemestre));
@@ -181,36 +168,36 @@ public class ImportacionCatalogosServiceTests : IDisposable
         Assert.Contains("'Nombre' es obligatoria", r.Errores[1]);
         Assert.Contains("excede 20 caracteres", r.Errores[2]);
         Assert.Contains("'REPETIDA' está duplicado", r.Errores[3]);
-        Assert.Empty(Sql<string>("SELECT Clave FROM Cat_Materias"));
+        Assert.Empty(_db.Sql<string>("SELECT Clave FROM Cat_Materias"));
     }
 
     [Fact]
     public void ImportarMaterias_NombreDeOtraClaveEnBase_DeshaceTodo()
     {
-        Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('MAT-01', 'MATEMÁTICAS')");
+        _db.Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('MAT-01', 'MATEMÁTICAS')");
 
         var r = _svc.ImportarMaterias(Layout("Materias", ["NEW-01", "Nueva", ""], ["MAT-02", "matemáticas", ""]), false);
 
         Assert.False(r.Exitoso);
         Assert.Contains("Los nombres deben ser únicos", Assert.Single(r.Errores));
-        Assert.Equal(["MAT-01"], Sql<string>("SELECT Clave FROM Cat_Materias"));
+        Assert.Equal(["MAT-01"], _db.Sql<string>("SELECT Clave FROM Cat_Materias"));
     }
 
     [Fact]
     public void ImportarMaterias_PurgarVaciaPrimero()
     {
-        Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('OLD-01', 'VIEJA')");
+        _db.Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('OLD-01', 'VIEJA')");
 
         var r = _svc.ImportarMaterias(Layout("Materias", ["NEW-01", "Nueva", ""]), true);
 
         Assert.True(r.Exitoso, string.Join("; ", r.Errores));
-        Assert.Equal(["NEW-01"], Sql<string>("SELECT Clave FROM Cat_Materias"));
+        Assert.Equal(["NEW-01"], _db.Sql<string>("SELECT Clave FROM Cat_Materias"));
     }
 
     [Fact]
     public void ImportarMaterias_PurgarConConceptosLigados_NoBorraNada()
     {
-        Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('OLD-01', 'VIEJA')");
+        _db.Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('OLD-01', 'VIEJA')");
         new CatalogosService(_db.Contexto).GuardarConceptoPago(
             new ConceptoPago { Clave = "EXT", Descripcion = "Extraordinario", CostoBase = 100 }, [1]);
 
@@ -218,13 +205,13 @@ public class ImportacionCatalogosServiceTests : IDisposable
 
         Assert.False(r.Exitoso);
         Assert.StartsWith("No se puede purgar", Assert.Single(r.Errores));
-        Assert.Equal(["OLD-01"], Sql<string>("SELECT Clave FROM Cat_Materias"));
+        Assert.Equal(["OLD-01"], _db.Sql<string>("SELECT Clave FROM Cat_Materias"));
     }
 
     [Fact]
     public void ImportarConceptosPago_CargaActualizaPorClaveYLeeCostoYBanderas()
     {
-        Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase, AplicaIVA) VALUES ('COL', 'Colegiatura', 1000, 0)");
+        _db.Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase, AplicaIVA) VALUES ('COL', 'Colegiatura', 1000, 0)");
 
         var r = _svc.ImportarConceptosPago(Layout("ConceptosPago",
             ["col", "Colegiatura mensual", "$1,250.50", "Si", ""],
@@ -233,7 +220,7 @@ public class ImportacionCatalogosServiceTests : IDisposable
 
         Assert.True(r.Exitoso, string.Join("; ", r.Errores));
         Assert.Equal((1, 2), (r.FilasImportadas, r.FilasOmitidas));
-        var c = Sql<ConceptoPago>("SELECT * FROM Cat_ConceptosPago ORDER BY Clave");
+        var c = _db.Sql<ConceptoPago>("SELECT * FROM Cat_ConceptosPago ORDER BY Clave");
         Assert.Equal(["COL", "INS"], c.Select(x => x.Clave));
         Assert.Equal(["COLEGIATURA MENSUAL", "INSCRIPCIÓN"], c.Select(x => x.Descripcion));
         Assert.Equal([1250.50m, 500m], c.Select(x => x.CostoBase));
@@ -256,33 +243,33 @@ public class ImportacionCatalogosServiceTests : IDisposable
         Assert.Contains("'Descripcion' es obligatoria", r.Errores[1]);
         Assert.Contains("'CostoBase' inválido ('abc')", r.Errores[2]);
         Assert.Contains("'CostoBase' inválido ('-5')", r.Errores[3]);
-        Assert.Empty(Sql<string>("SELECT Clave FROM Cat_ConceptosPago"));
+        Assert.Empty(_db.Sql<string>("SELECT Clave FROM Cat_ConceptosPago"));
     }
 
     [Fact]
     public void ImportarConceptosPago_PurgarVaciaPrimero()
     {
-        Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('OLD', 'Viejo', 1)");
+        _db.Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('OLD', 'Viejo', 1)");
 
         var r = _svc.ImportarConceptosPago(Layout("ConceptosPago", ["NEW", "Nuevo", "10", "0", "0"]), true);
 
         Assert.True(r.Exitoso, string.Join("; ", r.Errores));
-        Assert.Equal(["NEW"], Sql<string>("SELECT Clave FROM Cat_ConceptosPago"));
+        Assert.Equal(["NEW"], _db.Sql<string>("SELECT Clave FROM Cat_ConceptosPago"));
     }
 
     [Fact]
     public void ImportarConceptosPago_PurgarConRecibosEmitidos_NoBorraNada()
     {
-        Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('OLD', 'Viejo', 1)");
-        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('A1', 'ANA', 'LOPEZ')");
-        Exec("INSERT INTO Recibos (Folio, IdAlumno, IdUsuario_Cajero, Total, UsuarioCreacionId) VALUES ('F1', 1, 3, 1, 3)");
-        Exec("INSERT INTO Detalle_Recibos (IdRecibo, IdConcepto, CostoUnitario, Subtotal) VALUES (1, 1, 1, 1)");
+        _db.Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('OLD', 'Viejo', 1)");
+        _db.Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('A1', 'ANA', 'LOPEZ')");
+        _db.Exec("INSERT INTO Recibos (Folio, IdAlumno, IdUsuario_Cajero, Total, UsuarioCreacionId) VALUES ('F1', 1, 3, 1, 3)");
+        _db.Exec("INSERT INTO Detalle_Recibos (IdRecibo, IdConcepto, CostoUnitario, Subtotal) VALUES (1, 1, 1, 1)");
 
         var r = _svc.ImportarConceptosPago(Layout("ConceptosPago", ["NEW", "Nuevo", "10", "0", "0"]), true);
 
         Assert.False(r.Exitoso);
         Assert.StartsWith("No se puede purgar", Assert.Single(r.Errores));
-        Assert.Equal(["OLD"], Sql<string>("SELECT Clave FROM Cat_ConceptosPago"));
+        Assert.Equal(["OLD"], _db.Sql<string>("SELECT Clave FROM Cat_ConceptosPago"));
     }
 
     private static string[] Alumno(string matricula, string especialidad = "", string turno = "") =>
@@ -294,14 +281,14 @@ public class ImportacionCatalogosServiceTests : IDisposable
         var r = _svc.ImportarAlumnos(Layout("Alumnos", Alumno("a001")), false);
 
         Assert.True(r.Exitoso, string.Join("; ", r.Errores));
-        var a = Assert.Single(Sql<Alumno>("SELECT * FROM Alumnos"));
+        var a = Assert.Single(_db.Sql<Alumno>("SELECT * FROM Alumnos"));
         Assert.Equal(("A001", "ANA", "LÓPEZ", "RUIZ"), (a.Matricula, a.Nombres, a.Apellido1, a.Apellido2));
     }
 
     [Fact]
     public void ImportarAlumnos_ResuelveYCreaCatalogosYActualizaPorMatricula()
     {
-        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1, IdTurno) VALUES ('A003', 'X', 'Y', 2)");
+        _db.Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1, IdTurno) VALUES ('A003', 'X', 'Y', 2)");
 
         var r = _svc.ImportarAlumnos(Layout("Alumnos",
             Alumno("A001", "Sistemas", "matutino"),
@@ -312,8 +299,8 @@ public class ImportacionCatalogosServiceTests : IDisposable
         Assert.True(r.Exitoso, string.Join("; ", r.Errores));
         Assert.Equal((2, 2), (r.FilasImportadas, r.FilasOmitidas));
         Assert.Single(r.Advertencias, a => a.Contains("creada automáticamente"));
-        Assert.Equal(["SISTEMAS"], Sql<string>("SELECT Nombre FROM Cat_Especialidad"));
-        var a = Sql<Alumno>("SELECT * FROM Alumnos ORDER BY Matricula");
+        Assert.Equal(["SISTEMAS"], _db.Sql<string>("SELECT Nombre FROM Cat_Especialidad"));
+        var a = _db.Sql<Alumno>("SELECT * FROM Alumnos ORDER BY Matricula");
         Assert.Equal(["A001", "A002", "A003"], a.Select(x => x.Matricula));
         Assert.Equal(new int?[] { 1, 1, null }, a.Select(x => x.IdEspecialidad));
         Assert.Equal(new int?[] { 1, null, null }, a.Select(x => x.IdTurno));
@@ -331,30 +318,30 @@ public class ImportacionCatalogosServiceTests : IDisposable
         Assert.Contains("'Matricula' es obligatoria", r.Errores[0]);
         Assert.Contains("'Nombres' es obligatorio", r.Errores[1]);
         Assert.Contains("'Apellido1' (Paterno) es obligatorio", r.Errores[2]);
-        Assert.Empty(Sql<string>("SELECT Matricula FROM Alumnos"));
+        Assert.Empty(_db.Sql<string>("SELECT Matricula FROM Alumnos"));
     }
 
     [Fact]
     public void ImportarAlumnos_PurgarVaciaPrimero()
     {
-        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('OLD', 'X', 'Y')");
+        _db.Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('OLD', 'X', 'Y')");
 
         var r = _svc.ImportarAlumnos(Layout("Alumnos", Alumno("NEW")), true);
 
         Assert.True(r.Exitoso, string.Join("; ", r.Errores));
-        Assert.Equal(["NEW"], Sql<string>("SELECT Matricula FROM Alumnos"));
+        Assert.Equal(["NEW"], _db.Sql<string>("SELECT Matricula FROM Alumnos"));
     }
 
     [Fact]
     public void ImportarAlumnos_PurgarConRecibos_NoBorraNada()
     {
-        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('OLD', 'X', 'Y')");
-        Exec("INSERT INTO Recibos (Folio, IdAlumno, IdUsuario_Cajero, Total, UsuarioCreacionId) VALUES ('F1', 1, 3, 1, 3)");
+        _db.Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('OLD', 'X', 'Y')");
+        _db.Exec("INSERT INTO Recibos (Folio, IdAlumno, IdUsuario_Cajero, Total, UsuarioCreacionId) VALUES ('F1', 1, 3, 1, 3)");
 
         var r = _svc.ImportarAlumnos(Layout("Alumnos", Alumno("NEW")), true);
 
         Assert.False(r.Exitoso);
         Assert.StartsWith("No se puede purgar", Assert.Single(r.Errores));
-        Assert.Equal(["OLD"], Sql<string>("SELECT Matricula FROM Alumnos"));
+        Assert.Equal(["OLD"], _db.Sql<string>("SELECT Matricula FROM Alumnos"));
     }
 }

@@ -15,18 +15,6 @@ public class UtilidadesServiceTests : IDisposable
 
     public void Dispose() => _db.Dispose();
 
-    private List<T> Sql<T>(string sql)
-    {
-        using var c = _db.Contexto.CreateConnection();
-        return c.Query<T>(sql).ToList();
-    }
-
-    private void Exec(string sql)
-    {
-        using var c = _db.Contexto.CreateConnection();
-        c.Execute(sql);
-    }
-
     [Fact]
     public void ObtenerInfoTablas_CuentaFilasYBloqueaLasReferenciadas()
     {
@@ -56,70 +44,70 @@ public class UtilidadesServiceTests : IDisposable
         var ex = Assert.Throws<InvalidOperationException>(() => _svc.VaciarTablas(["Cat_Roles", "Bitacora"], 1));
 
         Assert.Contains("No se puede vaciar 'Roles'", ex.Message);
-        Assert.Equal(3, Sql<int>("SELECT COUNT(*) FROM Cat_Roles").Single());
+        Assert.Equal(3, _db.Sql<int>("SELECT COUNT(*) FROM Cat_Roles").Single());
     }
 
     [Fact]
     public void VaciarTablas_ConSusReferenciasEnLaMismaLlamada_VaciaTodas()
     {
-        Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('X', 'X', 1)");
-        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('A1', 'ANA', 'LOPEZ')");
-        Exec("INSERT INTO Recibos (Folio, IdAlumno, IdUsuario_Cajero, Total, UsuarioCreacionId) VALUES ('F1', 1, 3, 1, 3)");
-        Exec("INSERT INTO Detalle_Recibos (IdRecibo, IdConcepto, CostoUnitario, Subtotal) VALUES (1, 1, 1, 1)");
+        _db.Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('X', 'X', 1)");
+        _db.Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('A1', 'ANA', 'LOPEZ')");
+        _db.Exec("INSERT INTO Recibos (Folio, IdAlumno, IdUsuario_Cajero, Total, UsuarioCreacionId) VALUES ('F1', 1, 3, 1, 3)");
+        _db.Exec("INSERT INTO Detalle_Recibos (IdRecibo, IdConcepto, CostoUnitario, Subtotal) VALUES (1, 1, 1, 1)");
 
         _svc.VaciarTablas(["alumnos", "Recibos", "Detalle_Recibos"], 1);
 
-        Assert.Equal(0, Sql<int>("SELECT (SELECT COUNT(*) FROM Alumnos) + (SELECT COUNT(*) FROM Recibos) + (SELECT COUNT(*) FROM Detalle_Recibos)").Single());
-        Assert.Equal(1, Sql<int>("SELECT COUNT(*) FROM Cat_ConceptosPago").Single());
+        Assert.Equal(0, _db.Sql<int>("SELECT (SELECT COUNT(*) FROM Alumnos) + (SELECT COUNT(*) FROM Recibos) + (SELECT COUNT(*) FROM Detalle_Recibos)").Single());
+        Assert.Equal(1, _db.Sql<int>("SELECT COUNT(*) FROM Cat_ConceptosPago").Single());
     }
 
     [Fact]
     public void VaciarTablas_SemestresQueUsanLasMaterias_SeBloquea()
     {
-        Exec("INSERT INTO Cat_Semestre (Nombre) VALUES ('1')");
-        Exec("INSERT INTO Cat_Materias (Clave, Nombre, IdSemestre) VALUES ('M1', 'MATE', 1)");
+        _db.Exec("INSERT INTO Cat_Semestre (Nombre) VALUES ('1')");
+        _db.Exec("INSERT INTO Cat_Materias (Clave, Nombre, IdSemestre) VALUES ('M1', 'MATE', 1)");
 
         Assert.Equal((false, "Bloqueado: la tabla 'Cat_Materias' tiene 1 registro(s) que hacen referencia a esta."),
             _svc.ValidarVaciado("Cat_Semestre"));
         Assert.Throws<InvalidOperationException>(() => _svc.VaciarTablas(["Cat_Semestre"], 1));
-        Assert.Equal(1, Sql<int>("SELECT COUNT(*) FROM Cat_Semestre").Single());
+        Assert.Equal(1, _db.Sql<int>("SELECT COUNT(*) FROM Cat_Semestre").Single());
     }
 
     [Fact]
     public void VaciarTablas_ConceptosConMaterias_BorraSusVinculosConLasLlavesApagadasYLasVuelveAEncender()
     {
-        Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('X', 'X', 1)");
-        Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('M1', 'MATE')");
-        Exec("INSERT INTO ConceptoPago_Materias (IdConcepto, IdMateria) VALUES (1, 1)");
+        _db.Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('X', 'X', 1)");
+        _db.Exec("INSERT INTO Cat_Materias (Clave, Nombre) VALUES ('M1', 'MATE')");
+        _db.Exec("INSERT INTO ConceptoPago_Materias (IdConcepto, IdMateria) VALUES (1, 1)");
 
         _svc.VaciarTablas(["Cat_ConceptosPago"], 1);
 
-        Assert.Equal(0, Sql<int>("SELECT COUNT(*) FROM ConceptoPago_Materias").Single());
-        Assert.Equal(1, Sql<int>("PRAGMA foreign_keys").Single());
+        Assert.Equal(0, _db.Sql<int>("SELECT COUNT(*) FROM ConceptoPago_Materias").Single());
+        Assert.Equal(1, _db.Sql<int>("PRAGMA foreign_keys").Single());
     }
 
     [Fact]
     public void VaciarTablas_UsuariosRolesYConceptos_ResembraAdminYConceptos()
     {
-        Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('PROPIO', 'Propio', 1)");
+        _db.Exec("INSERT INTO Cat_ConceptosPago (Clave, Descripcion, CostoBase) VALUES ('PROPIO', 'Propio', 1)");
 
         _svc.VaciarTablas(["Cat_Usuarios", "Cat_Roles", "Cat_ConceptosPago"], 1);
 
-        Assert.Equal(["admin"], Sql<string>("SELECT Username FROM Cat_Usuarios WHERE IdRol = 1 AND Activo = 1"));
-        Assert.Equal(1, Sql<int>("SELECT COUNT(*) FROM Cat_Usuarios").Single());
-        Assert.Equal(3, Sql<int>("SELECT COUNT(*) FROM Cat_Roles").Single());
-        Assert.Equal(["CER", "COL", "EXT", "INS", "MAT", "SEG"], Sql<string>("SELECT Clave FROM Cat_ConceptosPago ORDER BY Clave"));
+        Assert.Equal(["admin"], _db.Sql<string>("SELECT Username FROM Cat_Usuarios WHERE IdRol = 1 AND Activo = 1"));
+        Assert.Equal(1, _db.Sql<int>("SELECT COUNT(*) FROM Cat_Usuarios").Single());
+        Assert.Equal(3, _db.Sql<int>("SELECT COUNT(*) FROM Cat_Roles").Single());
+        Assert.Equal(["CER", "COL", "EXT", "INS", "MAT", "SEG"], _db.Sql<string>("SELECT Clave FROM Cat_ConceptosPago ORDER BY Clave"));
         Assert.NotNull(new AuthService(_db.Contexto, Microsoft.Extensions.Logging.Abstractions.NullLogger<AuthService>.Instance).Login("admin", "Admin123"));
     }
 
     [Fact]
     public void CrearYRestaurarRespaldo_DevuelveLasFilasAnteriores()
     {
-        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('ANTES', 'ANA', 'LOPEZ')");
+        _db.Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('ANTES', 'ANA', 'LOPEZ')");
         var respaldo = Path.Combine(_db.Carpeta, "respaldo O'Brien.db");
         _svc.CrearRespaldo(respaldo);
-        Exec("DELETE FROM Alumnos");
-        Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('DESPUES', 'BETO', 'RUIZ')");
+        _db.Exec("DELETE FROM Alumnos");
+        _db.Exec("INSERT INTO Alumnos (Matricula, Nombres, Apellido1) VALUES ('DESPUES', 'BETO', 'RUIZ')");
 
         Assert.True(_svc.RestaurarRespaldo(respaldo));
         new BitacoraService(_db.Contexto).Registrar("RESPALDO_RESTAURADO", "BD restaurada", 1);
