@@ -99,7 +99,7 @@ public class CorteCajaServiceTests
         var s = Servicio(db);
         var viejo = s.AbrirCorte(3);
         s.CerrarCorte(viejo.IdCorte, 0m);
-        db.Exec("UPDATE CortesCaja SET FechaInicio = '2024-03-10 08:00:00' WHERE IdCorte = @Id", new { Id = viejo.IdCorte });
+        db.Exec("UPDATE CortesCaja SET FechaInicio = '2024-03-10 08:00:00', FechaCorte = '2024-03-10 20:00:00' WHERE IdCorte = @Id", new { Id = viejo.IdCorte });
         var hoyCaja = s.AbrirCorte(3);
         var hoySup = s.AbrirCorte(2);
 

@@ -122,4 +122,14 @@ public class UtilidadesServiceTests : IDisposable
     {
         Assert.Throws<FileNotFoundException>(() => _svc.RestaurarRespaldo(Path.Combine(_db.Carpeta, "no.db")));
     }
+
+    [Fact]
+    public void RestaurarRespaldo_ArchivoQueNoEsBaseDeDatos_LanzaSinTocarLaActual()
+    {
+        var vacio = Path.Combine(_db.Carpeta, "vacio.db");
+        File.WriteAllBytes(vacio, []);
+
+        Assert.Throws<InvalidDataException>(() => _svc.RestaurarRespaldo(vacio));
+        Assert.Equal(3, _db.Sql<int>("SELECT COUNT(*) FROM Cat_Usuarios").Single());
+    }
 }

@@ -43,7 +43,7 @@ namespace Cajas.Core.Services
                 new { UserId = userId });
             if (existing != null)
             {
-                return existing; // Retornar corte existente en lugar de crear duplicado
+                return ObtenerPorId(existing.IdCorte)!; // Retornar corte existente en lugar de crear duplicado
             }
 
             // Verificar que no haya un corte cerrado el mismo dia sin reabrir
@@ -52,7 +52,7 @@ namespace Cajas.Core.Services
             // it has been reopened its status is Reabierto, so a later open is no longer blocked
             // by it.
             var cerradoHoy = connection.QueryFirstOrDefault<CorteCaja>(
-                "SELECT * FROM CortesCaja WHERE IdUsuario_Cajero = @UserId AND FechaInicio LIKE @Hoy AND Estatus = 'Cerrado' LIMIT 1",
+                "SELECT * FROM CortesCaja WHERE IdUsuario_Cajero = @UserId AND FechaCorte LIKE @Hoy AND Estatus = 'Cerrado' LIMIT 1",
                 new { UserId = userId, Hoy = hoy + "%" });
             if (cerradoHoy != null)
             {

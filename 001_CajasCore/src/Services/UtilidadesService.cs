@@ -160,10 +160,10 @@ public class UtilidadesService : IUtilidadesService
                 count = -1;
             }
 
-            var (bloqueada, motivo) = EvaluarBloqueo(conn, name, referencedBy);
+            var (seguro, motivo) = EvaluarBloqueo(conn, name, referencedBy);
 
             resultado.Add(new TableInfo(
-                name, alias, category, description, count, bloqueada, motivo));
+                name, alias, category, description, count, seguro, motivo));
         }
 
         return resultado;
@@ -441,7 +441,9 @@ public class UtilidadesService : IUtilidadesService
         using (var sourceConnection = new SqliteConnection($"Data Source={rutaOrigen};Mode=ReadOnly;"))
         {
             sourceConnection.Open();
-            var version = sourceConnection.QuerySingle<string>("SELECT sqlite_version()");
+            // Reading sqlite_master makes SQLite read the file: a file that is not a database
+            // fails, and one with no tables, such as an empty file, gives no row.
+            var version = sourceConnection.QueryFirstOrDefault<string>("SELECT sqlite_version() FROM sqlite_master LIMIT 1");
             if (string.IsNullOrEmpty(version))
             {
                 throw new InvalidDataException("El archivo no es una base de datos SQLite válida.");
