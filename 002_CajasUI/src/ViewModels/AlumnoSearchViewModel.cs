@@ -79,6 +79,11 @@ public partial class AlumnoSearchViewModel : ObservableObject
     [ObservableProperty] private bool isEditing;
     [ObservableProperty] private bool showForm;
     /// <summary>
+    /// Id of the row copied into the form by EditAlumno, so a later change of selection does not
+    /// change which record SaveAlumno updates.
+    /// </summary>
+    private int _idAlumnoEditando;
+    /// <summary>
     /// Stays 0 until Initialize runs, and every create, update and deactivate call is stamped with
     /// it.
     /// </summary>
@@ -148,6 +153,7 @@ public partial class AlumnoSearchViewModel : ObservableObject
         catch (System.Exception ex)
         {
             Serilog.Log.Logger.Error(ex, "Error searching alumnos");
+            MessageBox.Show($"Error al buscar alumnos: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -177,6 +183,7 @@ public partial class AlumnoSearchViewModel : ObservableObject
         FormIdSemestre = SelectedAlumno.IdSemestre;
         FormIdGrupo = SelectedAlumno.IdGrupo;
         FormEstatus = SelectedAlumno.Estatus;
+        _idAlumnoEditando = SelectedAlumno.IdAlumno;
         IsEditing = true;
         ShowForm = true;
     }
@@ -203,18 +210,27 @@ public partial class AlumnoSearchViewModel : ObservableObject
             Estatus = FormEstatus
         };
 
-        if (IsEditing)
+        try
         {
-            // Takes its id from SelectedAlumno at save time, so the selected row is the record
-            // that gets updated.
-            dto.IdAlumno = SelectedAlumno.IdAlumno;
-            dto.UsuarioModificacionId = _currentUserId;
-            _alumnoService.Actualizar(dto);
+            if (IsEditing)
+            {
+                // Takes the id of the row that EditAlumno copied into the form, whatever is
+                // selected now.
+                dto.IdAlumno = _idAlumnoEditando;
+                dto.UsuarioModificacionId = _currentUserId;
+                _alumnoService.Actualizar(dto);
+            }
+            else
+            {
+                dto.UsuarioCreacionId = _currentUserId;
+                _alumnoService.Crear(dto);
+            }
         }
-        else
+        catch (System.Exception ex)
         {
-            dto.UsuarioCreacionId = _currentUserId;
-            _alumnoService.Crear(dto);
+            // The form stays open with what was typed.
+            MessageBox.Show($"Error al guardar el alumno: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
         }
 
         // Hides the form and reruns the search with the current filters so the list shows the
@@ -229,7 +245,15 @@ public partial class AlumnoSearchViewModel : ObservableObject
         if (SelectedAlumno == null) return;
         // Deactivates the record through the service, then refreshes the results with the same
         // filters.
-        _alumnoService.Desactivar(SelectedAlumno.IdAlumno, _currentUserId);
+        try
+        {
+            _alumnoService.Desactivar(SelectedAlumno.IdAlumno, _currentUserId);
+        }
+        catch (System.Exception ex)
+        {
+            MessageBox.Show($"Error al desactivar el alumno: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         SearchCommand.Execute(null);
     }
 

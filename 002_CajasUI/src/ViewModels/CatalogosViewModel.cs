@@ -92,15 +92,20 @@ public partial class CatalogosViewModel : ObservableObject
     private void ImportarEspecialidades()
     {
         var path = AbrirDialogoExcel(); if (path is null) return;
-        // The file stays open only for the duration of the import call and is released when the
-        // method ends.
-        using var stream = File.OpenRead(path);
-        // EspPurgar is passed straight to the import service, which decides what purging means.
-        var res = _importService.ImportarEspecialidades(stream, EspPurgar);
-        MostrarResultado(res);
-        // The list is reloaded only after a successful import. A failed import leaves the
-        // on-screen list as it was.
-        if (res.Exitoso) LoadEspecialidades();
+        try
+        {
+            // The file stays open only for the duration of the import call and is released when
+            // the try block ends.
+            using var stream = File.OpenRead(path);
+            // EspPurgar is passed straight to the import service, which decides what purging
+            // means.
+            var res = _importService.ImportarEspecialidades(stream, EspPurgar);
+            MostrarResultado(res);
+            // The list is reloaded only after a successful import. A failed import leaves the
+            // on-screen list as it was.
+            if (res.Exitoso) LoadEspecialidades();
+        }
+        catch (Exception ex) { MostrarErrorArchivo(ex); }
     }
 
     // --- Turnos ---
@@ -146,10 +151,14 @@ public partial class CatalogosViewModel : ObservableObject
     private void ImportarTurnos()
     {
         var path = AbrirDialogoExcel(); if (path is null) return;
-        using var stream = File.OpenRead(path);
-        var res = _importService.ImportarTurnos(stream, TurnoPurgar);
-        MostrarResultado(res);
-        if (res.Exitoso) LoadTurnos();
+        try
+        {
+            using var stream = File.OpenRead(path);
+            var res = _importService.ImportarTurnos(stream, TurnoPurgar);
+            MostrarResultado(res);
+            if (res.Exitoso) LoadTurnos();
+        }
+        catch (Exception ex) { MostrarErrorArchivo(ex); }
     }
 
     // --- Semestres ---
@@ -195,10 +204,14 @@ public partial class CatalogosViewModel : ObservableObject
     private void ImportarSemestres()
     {
         var path = AbrirDialogoExcel(); if (path is null) return;
-        using var stream = File.OpenRead(path);
-        var res = _importService.ImportarSemestres(stream, SemestrePurgar);
-        MostrarResultado(res);
-        if (res.Exitoso) LoadSemestres();
+        try
+        {
+            using var stream = File.OpenRead(path);
+            var res = _importService.ImportarSemestres(stream, SemestrePurgar);
+            MostrarResultado(res);
+            if (res.Exitoso) LoadSemestres();
+        }
+        catch (Exception ex) { MostrarErrorArchivo(ex); }
     }
 
     // --- Grupos ---
@@ -244,10 +257,14 @@ public partial class CatalogosViewModel : ObservableObject
     private void ImportarGrupos()
     {
         var path = AbrirDialogoExcel(); if (path is null) return;
-        using var stream = File.OpenRead(path);
-        var res = _importService.ImportarGrupos(stream, GrupoPurgar);
-        MostrarResultado(res);
-        if (res.Exitoso) LoadGrupos();
+        try
+        {
+            using var stream = File.OpenRead(path);
+            var res = _importService.ImportarGrupos(stream, GrupoPurgar);
+            MostrarResultado(res);
+            if (res.Exitoso) LoadGrupos();
+        }
+        catch (Exception ex) { MostrarErrorArchivo(ex); }
     }
 
     // --- Géneros ---
@@ -370,10 +387,14 @@ public partial class CatalogosViewModel : ObservableObject
     private void ImportarMaterias()
     {
         var path = AbrirDialogoExcel(); if (path is null) return;
-        using var stream = File.OpenRead(path);
-        var res = _importService.ImportarMaterias(stream, MatPurgar);
-        MostrarResultado(res);
-        if (res.Exitoso) LoadMaterias();
+        try
+        {
+            using var stream = File.OpenRead(path);
+            var res = _importService.ImportarMaterias(stream, MatPurgar);
+            MostrarResultado(res);
+            if (res.Exitoso) LoadMaterias();
+        }
+        catch (Exception ex) { MostrarErrorArchivo(ex); }
     }
 
     // --- Conceptos ---
@@ -476,10 +497,14 @@ public partial class CatalogosViewModel : ObservableObject
     private void ImportarConceptosPago()
     {
         var path = AbrirDialogoExcel(); if (path is null) return;
-        using var stream = File.OpenRead(path);
-        var res = _importService.ImportarConceptosPago(stream, ConPurgar);
-        MostrarResultado(res);
-        if (res.Exitoso) LoadConceptos();
+        try
+        {
+            using var stream = File.OpenRead(path);
+            var res = _importService.ImportarConceptosPago(stream, ConPurgar);
+            MostrarResultado(res);
+            if (res.Exitoso) LoadConceptos();
+        }
+        catch (Exception ex) { MostrarErrorArchivo(ex); }
     }
 
     // --- Lista de precios ---
@@ -488,9 +513,8 @@ public partial class CatalogosViewModel : ObservableObject
     {
         try
         {
-            // Any failure in generating, writing or opening the price list is absorbed here, so
-            // the command never raises an error to the window. The user gets no message in that
-            // case.
+            // A failure in generating or writing the price list is shown in a message; the command
+            // never raises an error to the window.
             var pdf  = _reporteService.GenerarListaPreciosPdf();
             // Always writes the same file name on the Desktop, replacing any earlier copy.
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "ListaPrecios.pdf");
@@ -500,7 +524,11 @@ public partial class CatalogosViewModel : ObservableObject
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }); }
             catch { }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show($"Error al generar la lista de precios: {ex.Message}", "Error",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+        }
     }
 
     // --- helpers de importación ---
@@ -543,6 +571,14 @@ public partial class CatalogosViewModel : ObservableObject
         // catalogue.
         return dlg.ShowDialog() == true ? dlg.FileName : null;
     }
+
+    /// <summary>
+    /// Shown when the chosen file cannot be read or the import throws, so the command ends with a
+    /// message instead of an unhandled error.
+    /// </summary>
+    private static void MostrarErrorArchivo(Exception ex) =>
+        System.Windows.MessageBox.Show($"No se pudo abrir el archivo:\n{ex.Message}\n\n¿Está abierto en Excel?",
+            "Error de acceso", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 
     private static void MostrarResultado(ResultadoImportacion res)
     {

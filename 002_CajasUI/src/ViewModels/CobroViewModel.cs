@@ -126,19 +126,21 @@ public partial class CobroViewModel : ObservableObject
             {
                 foreach (var item in e.NewItems.OfType<DetalleCobro>())
                 {
-                    item.PropertyChanged += (_, _) => RecalcularTotal();
+                    item.PropertyChanged += DetalleCambiado;
                 }
             }
             if (e.OldItems != null)
             {
                 foreach (var item in e.OldItems.OfType<DetalleCobro>())
                 {
-                    item.PropertyChanged -= (_, _) => RecalcularTotal();
+                    item.PropertyChanged -= DetalleCambiado;
                 }
             }
             RecalcularTotal();
         };
     }
+
+    private void DetalleCambiado(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => RecalcularTotal();
 
     /// <summary>
     /// A blank filter returns every concept; otherwise it matches description or key, ignoring
@@ -287,7 +289,10 @@ public partial class CobroViewModel : ObservableObject
                 SearchResults.Add(r);
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Error al buscar alumnos: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     [RelayCommand]

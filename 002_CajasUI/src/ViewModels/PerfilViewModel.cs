@@ -121,9 +121,9 @@ public partial class PerfilViewModel : ObservableObject
                 return;
             }
 
-            // Length is counted on the text as typed, so "12345" (5 characters) is rejected while
-            // "123456" passes.
-            if (string.IsNullOrWhiteSpace(NewPassword) || NewPassword.Length < 6)
+            // Length is counted on the text that is saved, without surrounding spaces, so "12345 "
+            // is rejected while "123456" passes.
+            if (string.IsNullOrWhiteSpace(NewPassword) || NewPassword.Trim().Length < 6)
             {
                 ErrorMessage = "La nueva contraseña debe tener al menos 6 caracteres.";
                 return;

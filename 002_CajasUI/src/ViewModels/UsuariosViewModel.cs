@@ -185,9 +185,8 @@ public partial class UsuariosViewModel : ObservableObject
                 return;
             }
 
-            // Length is checked before trimming, so "  abc  " passes with 7 characters but is
-            // saved as "abc".
-            if (EditPassword.Length < 6)
+            // Length is checked on the trimmed text that is saved, so "  abc  " is rejected.
+            if (EditPassword.Trim().Length < 6)
             {
                 ErrorMessage = "La contraseña debe tener al menos 6 caracteres.";
                 return;
