@@ -193,9 +193,9 @@ public partial class MainWindowViewModel : ObservableObject, IRecipient<UserLogg
                     break;
 
                 case "Utilerías":
-                    var utili = _services.GetRequiredService<UtilidadesViewModel>();
-                    if (CurrentUser != null) utili.Initialize(CurrentUser.IdUsuario);
-                    CurrentViewModel = utili;
+                    var utilidades = _services.GetRequiredService<UtilidadesViewModel>();
+                    if (CurrentUser != null) utilidades.Initialize(CurrentUser.IdUsuario);
+                    CurrentViewModel = utilidades;
                     break;
 
                 case "Parámetros":
